@@ -546,10 +546,10 @@ namespace TreasureOfNadiaTrainer {
                 if (source.Length == 0) return "";
                 // Base64 text must come in groups of four characters.
                 if ((source.Length & 3) != 0) throw new InvalidDataException("Base64 length is invalid");
-                int padding = source.EndsWith("==", StringComparison.Ordinal) ? 2 : (source.EndsWith("=", StringComparison.Ordinal) ? 1 : 0);
+                int padding = source.EndsWith("===", StringComparison.Ordinal) ? 3 : source.EndsWith("==", StringComparison.Ordinal) ? 2 : (source.EndsWith("=", StringComparison.Ordinal) ? 1 : 0);
                 for (int i = 0; i < source.Length; i++) {
                     char ch = source[i];
-                    // An "=" is allowed only in the one or two trailing padding positions.
+                    // An "=" is allowed only in the one to three trailing padding positions.
                     if (Key.IndexOf(ch) < 0 || (ch == '=' && i < source.Length - padding)) throw new InvalidDataException("Base64 data is invalid");
                 }
 
@@ -558,31 +558,33 @@ namespace TreasureOfNadiaTrainer {
                 // Each four-character group yields three bytes, and every two bytes form one
                 // 16-bit char. Because three is odd, the parity of remainingBits tells whether a
                 // high byte is waiting for its low half. For example, two groups give six bytes,
-                // which make three chars.
+                // which make three chars. Padding decodes to zero bits, and a high byte still waiting
+                // at the end is emitted with a zero low half: the stream's end code can lie in
+                // either, and the zero bits after it are never read.
                 for (int i = 0; i < source.Length; i += 4) {
                     int a = ValueAt(source, i), b = ValueAt(source, i + 1), c = ValueAt(source, i + 2), d = ValueAt(source, i + 3);
                     int byte0 = (a << 2) | (b >> 4);
                     int byte1 = ((b & 15) << 4) | (c >> 2);
                     int byte2 = ((c & 3) << 6) | d;
-                    // Padding decodes to 64, and those bytes are not emitted.
                     if (remainingBits % 2 == 0) {
                         current = byte0 << 8;
-                        if (c != 64) output.Append((char)(current | byte1));
-                        if (d != 64) current = byte2 << 8;
+                        output.Append((char)(current | byte1));
+                        current = byte2 << 8;
                     } else {
                         output.Append((char)(current | byte0));
-                        if (c != 64) current = byte1 << 8;
-                        if (d != 64) output.Append((char)(current | byte2));
+                        current = byte1 << 8;
+                        output.Append((char)(current | byte2));
                     }
                     remainingBits += 3;
                 }
+                if (remainingBits % 2 != 0) output.Append((char)current);
                 return Decompress(output.ToString());
             }
 
             private static int ValueAt(string value, int index) {
                 if (index >= value.Length) return 64;
                 int key = Key.IndexOf(value[index]);
-                return key < 0 ? 0 : key;
+                return key < 0 || key == 64 ? 0 : key;
             }
 
             /// <summary>
