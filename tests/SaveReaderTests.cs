@@ -79,9 +79,9 @@ namespace TreasureOfNadiaTrainer.Tests {
         [Fact]
         public void EveryPaddingOfTheCompressedSaveDecodes() {
             var seen = new bool[4];
+            var folder = Saves.Folder();
+            Saves.Write(folder, "global.rpgsave", Saves.Global(Saves.Entry(100)));
             for (int filler = 0; filler < 64 && Array.IndexOf(seen, false) >= 0; filler++) {
-                var folder = Saves.Folder();
-                Saves.Write(folder, "global.rpgsave", Saves.Global(Saves.Entry(100)));
                 var compressed = Saves.Write(folder, "file1.rpgsave", Saves.Slot(Saves.Switches(5, 203), "{\"7\":1,\"140\":1}").Replace("\"@\":\"Game_Timer\"", "\"@\":\"Game_Timer\",\"_note\":\"" + new string('x', filler) + "\""));
                 int padding = compressed.Length - compressed.TrimEnd('=').Length;
                 if (seen[padding]) continue;
