@@ -36,26 +36,26 @@ namespace TreasureOfNadiaTrainer {
         /// </summary>
         static SaveReader() {
             Serializer = CreateSerializer();
-            int[] s = null; ItemPair[] a = null, p = null;
+            int[] scenes = null; ItemPair[] albums = null, profiles = null;
             try {
                 var text = Encoding.UTF8.GetString(Core.Resource("Unlock"));
                 if (text.Length > 1048576) throw new InvalidDataException("Unlock manifest is too large");
                 var obj = Serializer.DeserializeObject(text);
-                s = ReadIds(obj, "sceneSwitches", "sceneSwitchIds", "scenes", "scene");
+                scenes = ReadIds(obj, "sceneSwitches", "sceneSwitchIds", "scenes", "scene");
                 BootySwitches = ReadIds(obj, "bootySwitches");
                 if (BootySwitches.Length != 12) throw new InvalidDataException("Unlock Booty Call list is invalid");
                 // The Booty Call ids must be exactly 201 through 212, in that order.
                 for (int i = 0; i < 12; i++)
                     if (BootySwitches[i] != 201 + i) throw new InvalidDataException("Unlock Booty Call gates are invalid");
-                a = ReadPairs(obj, "album");
-                p = ReadPairs(obj, "profiles");
-                ValidateManifest(obj, s, a, p);
-                if (s == null || s.Length == 0 || a == null || a.Length == 0 || p == null || p.Length == 0)
+                albums = ReadPairs(obj, "album");
+                profiles = ReadPairs(obj, "profiles");
+                ValidateManifest(obj, scenes, albums, profiles);
+                if (scenes == null || scenes.Length == 0 || albums == null || albums.Length == 0 || profiles == null || profiles.Length == 0)
                     throw new InvalidDataException("Unlock manifest is incomplete");
             } catch (InvalidDataException) { throw; }
             catch (Exception exception) { throw new InvalidDataException("Unlock manifest cannot be loaded", exception); }
-            SceneSwitches = s; AlbumPairs = a; ProfilePairs = p;
-            CGTotal = AlbumPairs.Length; SceneTotal = SceneSwitches.Length; CardTotal = ProfilePairs.Length;     BootyTotal = BootySwitches.Length;
+            SceneSwitches = scenes; AlbumPairs = albums; ProfilePairs = profiles;
+            CGTotal = AlbumPairs.Length; SceneTotal = SceneSwitches.Length; CardTotal = ProfilePairs.Length; BootyTotal = BootySwitches.Length;
         }
 
         /// <summary>
