@@ -108,8 +108,7 @@ namespace TreasureOfNadiaTrainer {
             if (system == null || switches == null || party == null) throw new InvalidDataException("存档内容不完整");
             if (ToInt(Get(system, "_versionId")) != DataVersionId) throw new InvalidDataException("存档版本与游戏不匹配");
             var switchData = UnwrapArray(Get(switches, "_data"), "switches._data");
-            var party_items = Get(party, "_items");
-            var itemMap = AsDictionary(party_items);
+            var itemMap = AsDictionary(Get(party, "_items"));
             // An "@r" entry marks a reference rather than inline data, so the object is rejected
             // instead of being read as empty.
             if (itemMap == null || Get(itemMap, "@r") != null) throw new InvalidDataException("存档解锁数据格式异常");
@@ -388,8 +387,7 @@ namespace TreasureOfNadiaTrainer {
                     var value = Get(map, name);
                     if (value != null) {
                         if (!(value is Array)) throw new InvalidDataException("Unlock id list is invalid");
-                        var found = ExtractIds(value);
-                        return found;
+                        return ExtractIds(value);
                     }
                 }
             throw new InvalidDataException("Unlock id list is missing");
@@ -567,8 +565,7 @@ namespace TreasureOfNadiaTrainer {
                     int byte1 = ((b & 15) << 4) | (c >> 2);
                     int byte2 = ((c & 3) << 6) | d;
                     if (remainingBits % 2 == 0) {
-                        current = byte0 << 8;
-                        output.Append((char)(current | byte1));
+                        output.Append((char)((byte0 << 8) | byte1));
                         current = byte2 << 8;
                     } else {
                         output.Append((char)(current | byte0));
