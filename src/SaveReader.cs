@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -401,10 +400,10 @@ namespace TreasureOfNadiaTrainer {
             if (scenes == null || scenes.Length != 118) throw new InvalidDataException("Unlock scene list is invalid");
             if (albums == null || albums.Length != 33) throw new InvalidDataException("Unlock album list is invalid");
             if (profiles == null || profiles.Length != 13) throw new InvalidDataException("Unlock profile list is invalid");
-            var sceneIds = new System.Collections.Generic.HashSet<int>();
+            var sceneIds = new HashSet<int>();
             // Scene switch ids must lie in 1..10000.
             foreach (int id in scenes) if (id <= 0 || id > 10000 || !sceneIds.Add(id)) throw new InvalidDataException("Unlock scene list contains duplicates");
-            var itemIds = new System.Collections.Generic.HashSet<int>();
+            var itemIds = new HashSet<int>();
             foreach (var pair in albums) ValidatePair(pair, itemIds);
             foreach (var pair in profiles) ValidatePair(pair, itemIds);
             var data = AsDictionary(root);
@@ -413,7 +412,7 @@ namespace TreasureOfNadiaTrainer {
             if (data == null || !string.Equals(ToStringValue(Get(data, "game")), GameTitle, StringComparison.Ordinal) || !string.Equals(ToStringValue(Get(data, "steamAppId")), "1737100", StringComparison.Ordinal) || !string.Equals(ToStringValue(Get(data, "steamBuildId")), "25069794", StringComparison.Ordinal) || ToInt(Get(data, "dataVersionId")) != DataVersionId) throw new InvalidDataException("Unlock manifest identity is invalid");
         }
 
-        private static void ValidatePair(ItemPair pair, System.Collections.Generic.HashSet<int> itemIds) {
+        private static void ValidatePair(ItemPair pair, HashSet<int> itemIds) {
             if (pair == null || pair.Locked <= 0 || pair.Unlocked <= 0 || pair.LockedQuantity <= 0 || pair.UnlockedQuantity <= 0) throw new InvalidDataException("Unlock item pair is invalid");
             if (!itemIds.Add(pair.Locked) || !itemIds.Add(pair.Unlocked)) throw new InvalidDataException("Unlock item pairs overlap");
         }
