@@ -551,9 +551,9 @@ namespace TreasureOfNadiaTrainer {
                 }
 
                 var output = new StringBuilder();
-                int remainingBits = 0, current = 0;
+                int byteCount = 0, current = 0;
                 // Each four-character group yields three bytes, and every two bytes form one
-                // 16-bit char. Because three is odd, the parity of remainingBits tells whether a
+                // 16-bit char. Because three is odd, the parity of byteCount tells whether a
                 // high byte is waiting for its low half. For example, two groups give six bytes,
                 // which make three chars. Padding decodes to zero bits, and a high byte still waiting
                 // at the end is emitted with a zero low half: the stream's end code can lie in
@@ -563,7 +563,7 @@ namespace TreasureOfNadiaTrainer {
                     int byte0 = (a << 2) | (b >> 4);
                     int byte1 = ((b & 15) << 4) | (c >> 2);
                     int byte2 = ((c & 3) << 6) | d;
-                    if (remainingBits % 2 == 0) {
+                    if (byteCount % 2 == 0) {
                         output.Append((char)((byte0 << 8) | byte1));
                         current = byte2 << 8;
                     } else {
@@ -571,9 +571,9 @@ namespace TreasureOfNadiaTrainer {
                         current = byte1 << 8;
                         output.Append((char)(current | byte2));
                     }
-                    remainingBits += 3;
+                    byteCount += 3;
                 }
-                if (remainingBits % 2 != 0) output.Append((char)current);
+                if (byteCount % 2 != 0) output.Append((char)current);
                 return Decompress(output.ToString());
             }
 
