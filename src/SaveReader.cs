@@ -568,8 +568,7 @@ namespace TreasureOfNadiaTrainer {
                         current = byte2 << 8;
                     } else {
                         output.Append((char)(current | byte0));
-                        current = byte1 << 8;
-                        output.Append((char)(current | byte2));
+                        output.Append((char)((byte1 << 8) | byte2));
                     }
                     byteCount += 3;
                 }
