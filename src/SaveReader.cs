@@ -118,7 +118,6 @@ namespace TreasureOfNadiaTrainer {
             int bootyCalls = CountSwitches(switchData, BootySwitches);
 
             return new SaveCounts(albums, scenes, cards, bootyCalls, " · 最新存档");
-
         }
 
         /// <summary>
@@ -162,7 +161,6 @@ namespace TreasureOfNadiaTrainer {
                 if (firstExistingDirectory == null) firstExistingDirectory = full;
             }
             return firstExistingDirectory;
-
         }
 
         private static void AddDataCandidates(List<string> candidates, string basePath) {
@@ -222,7 +220,6 @@ namespace TreasureOfNadiaTrainer {
 
             string path = Path.Combine(root, "file" + id.ToString(CultureInfo.InvariantCulture) + ".rpgsave");
             entries.Add(new SaveSlot { Id = id, Timestamp = timestamp, Path = path });
-
         }
 
         private static int CountSwitches(object data, int[] ids) {
@@ -298,6 +295,7 @@ namespace TreasureOfNadiaTrainer {
                 throw new InvalidDataException("存档物品数量异常");
             return number;
         }
+
         /// <summary>
         /// Dictionary data is looked up by the id's invariant decimal text. Array data is looked up
         /// by position, and an out-of-range id yields null.
@@ -463,7 +461,6 @@ namespace TreasureOfNadiaTrainer {
                 if (rawUnlockedQuantity != null && !TryInt(rawUnlockedQuantity, out unlockedQuantity)) throw new InvalidDataException("Unlock pair contains an invalid quantity");
                 if (lockedQuantity <= 0 || unlockedQuantity <= 0) throw new InvalidDataException("Unlock pair quantity is invalid");
                 pairs.Add(new ItemPair(lockId, unlockId, lockedQuantity, unlockedQuantity));
-
             }
             return pairs.ToArray();
         }
@@ -486,7 +483,6 @@ namespace TreasureOfNadiaTrainer {
             int last = -1;
             foreach (var id in ids) if (id > 0 && id != last) { unique.Add(id); last = id; }
             return unique.ToArray();
-
         }
 
         private static void AddIds(List<int> ids, object value) {
